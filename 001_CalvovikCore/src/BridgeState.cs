@@ -1,0 +1,4 @@
+namespace Calvovik.Core;
+
+/// Stav bridge pro GUI.
+public enum BridgeState { Stopped, Connecting, Connected, Waiting, Rejected }
