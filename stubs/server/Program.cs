@@ -9,7 +9,10 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var updates = builder.Configuration["updates"];
 var app = builder.Build();
+app.UseWebSockets();
 var world = World.Load(Path.Combine(AppContext.BaseDirectory, "seed.json"));
+// --steamCheck off|warn|require overrides the seed's, to try the Steam rules.
+world.SteamCheck = builder.Configuration["steamCheck"] ?? world.SteamCheck;
 
 IResult Error(string code, int status = 400, string? challenge = null) =>
     Results.Json(challenge is null ? new { error = code } : new { error = code, challenge }, World.Json, statusCode: status);
@@ -166,6 +169,18 @@ app.MapPost("{view:regex(^(login|register)$)}", async (string view, HttpRequest 
         return Results.Redirect($"{back}?code={code}&state={Uri.EscapeDataString(state)}");
     }
 });
+
+app.Map("ws/driver", async (HttpContext c) =>
+{
+    if (!c.WebSockets.IsWebSocketRequest) return Results.BadRequest();
+    await Hub.RunAsync(await c.WebSockets.AcceptWebSocketAsync(), world);
+    return Results.Empty;
+});
+
+// The live map: the last telemetry of every connected driver.
+app.MapGet("map", () => Results.Content("<!doctype html><meta charset=\"utf-8\"><title>CALVOVIK stand-in: map</title><h1>Drivers</h1><ul>"
+    + string.Concat(Hub.Drivers.Select(d => $"<li>{WebUtility.HtmlEncode(d.Account.Name)}: {WebUtility.HtmlEncode(d.Telemetry?.ToJsonString() ?? "no data")}</li>"))
+    + "</ul>", "text/html"));
 
 app.Run();
 
