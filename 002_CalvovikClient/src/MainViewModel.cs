@@ -418,7 +418,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             LoginError = Text.Of("client.numbers.wrongCode", ("count", 0),
                 ("left", Numbers.Word("client.numbers.left", MaxWrongCodes - wrongCodes)));
         }
-        catch (ApiException e) when (e.Code == "invalid two factor code" && ++wrongCodes < MaxWrongCodes)
+        catch (ApiException e) when (e.Code == "wrong code" && ++wrongCodes < MaxWrongCodes)
         {
             LoginError = Text.Of("client.numbers.wrongCode", ("count", wrongCodes),
                 ("left", Numbers.Word("client.numbers.left", MaxWrongCodes - wrongCodes)));
@@ -677,7 +677,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
         var (key, health) = state switch
         {
-            BridgeState.On => ("client.server.connected", Health.Good),
+            BridgeState.Connected => ("client.server.connected", Health.Good),
             BridgeState.Connecting => ("client.server.connecting", Health.Warn),
             BridgeState.Waiting when source.RejectReason is "steam not linked"
                 or "steam not running" or "steam mismatch"
@@ -692,7 +692,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         ServerHealth = health;
 
         // A fresh connection refreshes the status at once rather than waiting up to ten seconds.
-        if (state == BridgeState.On) await RefreshStatusAsync();
+        if (state == BridgeState.Connected) await RefreshStatusAsync();
         if (state != BridgeState.Rejected) return;
 
         // A session the server no longer accepts signs out. The error is set after LogoutAsync so
@@ -723,7 +723,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             // The game servers: a list, or the single session of an older server.
             SetServers(status);
             ServerName = status.Name;
-            driverCounts = (status.Drivers, status.DriversOnline);
+            driverCounts = (status.DriversOnline, status.Drivers);
             // What the website shows, so a wrong SteamID64 can be told apart from a client off.
             SteamCheck = status.SteamCheck ?? "off";
             // Only an absolute http or https address is kept as support link.
@@ -1102,7 +1102,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             // Other install errors go to the outer catch.
             try { PluginInstaller.Install(gameFolder, data, expectedSha); }
             catch (PluginInstallException e) when (
-                e.Error == PluginInstallError.NotWritable)
+                e.Error == PluginInstallError.NeedsAdmin)
             {
                 AddLog(Text.Of("client.log.needsAdmin"));
                 var elevationError = await ElevatedInstall.RunAsync(data, gameFolder);

@@ -500,10 +500,10 @@ public sealed class WebHost(Window window, WebView2 web, MainViewModel vm)
                 vm.OpenDataFolder();
                 break;
             case "checkUpdate":
-                await vm.CheckUpdateAsync(userInitiated: true);
+                await vm.CheckUpdateAsync(manual: true);
                 break;
             case "applyUpdate":
-                vm.TryApplyUpdate(userInitiated: true);
+                vm.TryApplyUpdate(now: true);
                 break;
             case "minimize":
                 window.WindowState = WindowState.Minimized;

@@ -1,0 +1,46 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace Calvovik.Core.Tests;
+
+/// <summary>Every key the code names has its text in both catalog files.</summary>
+public class CatalogTests
+{
+    static readonly string Root = FindRoot(AppContext.BaseDirectory);
+    static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "Calvovik.slnx")) ? dir : FindRoot(Path.GetDirectoryName(dir)!);
+
+    /// <summary>The key literals in the first argument of each call to Text.Of, L.T or Loc.Instance.T.</summary>
+    static IEnumerable<string> KeysInCode()
+    {
+        foreach (var file in new[] { "001_CalvovikCore", "002_CalvovikClient" }
+            .SelectMany(p => Directory.EnumerateFiles(Path.Combine(Root, p, "src"), "*.cs")))
+        {
+            var code = File.ReadAllText(file);
+            foreach (Match call in Regex.Matches(code, @"(?<![\w.])(Text\.Of|L\.T|Loc\.Instance\.T)\("))
+            {
+                int depth = 0, i = call.Index + call.Length;
+                for (var quoted = false; i < code.Length && (quoted || depth > 0 || code[i] is not (',' or ')')); i++)
+                    if (code[i] == '"') quoted = !quoted;
+                    else if (!quoted) depth += code[i] == '(' ? 1 : code[i] == ')' ? -1 : 0;
+                foreach (Match key in Regex.Matches(code[(call.Index + call.Length)..i], "\"([a-z]+\\.[^\"{]*[^.\"{])\""))
+                    yield return key.Groups[1].Value;
+            }
+        }
+        var api = File.ReadAllText(Path.Combine(Root, "001_CalvovikCore", "src", "ApiException.cs"));
+        foreach (Match code in Regex.Matches(Regex.Match(api, @"KnownCodes =[^;]*;").Value, "\"([^\"]+)\""))
+            yield return "core.api." + code.Groups[1].Value;
+    }
+
+    [Theory]
+    [InlineData("en")]
+    [InlineData("cs")]
+    public void EveryKeyInCodeHasText(string language)
+    {
+        var catalog = JsonSerializer.Deserialize<Dictionary<string, string>>(
+            File.ReadAllText(Path.Combine(Root, "002_CalvovikClient", "catalog", language + ".json")))!;
+        var keys = KeysInCode().Distinct().ToList();
+        Assert.Contains("client.log.launchingJoin", keys);
+        Assert.Contains("core.api.wrong code", keys);
+        Assert.Equal([], keys.Where(k => string.IsNullOrWhiteSpace(catalog.GetValueOrDefault(k))));
+    }
+}
