@@ -75,6 +75,11 @@ public sealed class TelemetryBridge(Uri socket, string token, int listenPort, in
         try { await udp.SendAsync(bytes, new IPEndPoint(IPAddress.Loopback, gamePort), stop.Token); }
         catch (Exception e) when (e is SocketException or ObjectDisposedException or OperationCanceledException) { return; }
         Log?.Invoke(Text.Of("core.bridge.joinAsked", ("id", t.Id)));
+        _ = WatchAnswerAsync(request, t);
+    }
+
+    private async Task WatchAnswerAsync(int request, GameSession t)
+    {
         try { await Task.Delay(AnswerWithin, stop.Token); }
         catch (OperationCanceledException) { return; }
         if (answered < request && target == t) JoinChanged?.Invoke(new JoinStatus(t.Id, t.Port, "noanswer", ""));

@@ -112,10 +112,12 @@ public sealed class BridgeTests : IAsyncLifetime
         await game.SendAsync(Encoding.UTF8.GetBytes("""{"t":"join","id":"lobby-1","port":27015,"state":"joining"}"""), request.RemoteEndPoint);
         await Seen(seen, "join:joining");
         await join;
-        Assert.DoesNotContain("join:noanswer", seen);
 
+        // Only the second request goes unanswered.
         await bridge.JoinNowAsync();
-        await Seen(seen, "join:noanswer");
+        await Seen(seen, "join:noanswer", seconds: 15);
+        await Task.Delay(1500);
+        Assert.Single(seen, "join:noanswer");
 
         using var busy = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var taken = new TelemetryBridge(ServerAddress.DriverSocket(server.Base), "t", ((IPEndPoint)busy.Client.LocalEndPoint!).Port, 1);
