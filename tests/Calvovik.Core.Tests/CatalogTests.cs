@@ -44,3 +44,35 @@ public class CatalogTests
         Assert.Equal([], keys.Where(k => string.IsNullOrWhiteSpace(catalog.GetValueOrDefault(k))));
     }
 }
+
+public class LocTests
+{
+    [Fact]
+    public void RendersNamedArgumentsAndNestedTexts_InTheChosenLanguage()
+    {
+        var loc = Calvovik.Client.Loc.Instance;
+        var changes = new List<string?>();
+        loc.PropertyChanged += (_, e) => changes.Add(e.PropertyName);
+        loc.Set("en");
+        var version = loc.Version;
+        loc.Set("xx");
+        Assert.Equal(version, loc.Version);
+
+        var wrong = Text.Of("client.numbers.wrongCode", ("count", 2), ("left", Calvovik.Client.Numbers.Word("client.numbers.left", 3)));
+        Assert.Equal("Wrong code (2); 3 tries left.", loc.T(wrong));
+        Assert.Equal("Automatic ({name})", loc.T("client.servers.autoPicked"));
+        Assert.Equal("no.such.key", loc.T("no.such.key"));
+
+        loc.Set("cs");
+        Assert.Equal(version + 1, loc.Version);
+        Assert.Contains("Version", changes);
+        Assert.Equal("cs", loc.Current.Code);
+        Assert.Equal(["cs", "en"], loc.Languages.Select(l => l.Code));
+        Assert.Equal("zbývá 1 pokus", loc.T(Calvovik.Client.Numbers.Word("client.numbers.left", 1)));
+        Assert.Equal("zbývají 4 pokusy", loc.T(Calvovik.Client.Numbers.Word("client.numbers.left", 4)));
+        Assert.Equal("zbývá 5 pokusů", loc.T(Calvovik.Client.Numbers.Word("client.numbers.left", 5)));
+        var texts = loc.Texts("client.");
+        Assert.Equal("Přihlásit", texts["client.ui.signIn"]);
+        Assert.DoesNotContain("language", texts.Keys);
+    }
+}
