@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
-using System.Windows.Interop;
+using System.Windows.Media;
 using System.Windows.Shell;
 using Calvovik.Core;
 using Microsoft.Web.WebView2.Wpf;
@@ -38,6 +38,7 @@ public sealed class App : Application
         {
             Title = "CALVOVIK", Width = 1200, Height = 780, MinWidth = 900, MinHeight = 600,
             WindowStyle = WindowStyle.None, WindowStartupLocation = WindowStartupLocation.CenterScreen, Content = web,
+            Background = new SolidColorBrush(Color.FromRgb(0x16, 0x19, 0x1d)),
         };
         // No caption of the system's: the page draws its own title bar, and the edges still resize.
         WindowChrome.SetWindowChrome(window, new WindowChrome { CaptionHeight = 0, ResizeBorderThickness = new Thickness(6) });
@@ -45,11 +46,12 @@ public sealed class App : Application
 
         var vm = new MainViewModel(Dispatcher);
         var host = new WebHost(window, web, vm);
-        // WebView2 initialises only once it has a window handle; making the handle without
-        // showing the window keeps the first paint the page's.
-        new WindowInteropHelper(window).EnsureHandle();
+        // WebView2 initialises only once the control sits in a window on screen, so the window
+        // is shown first, in the page's own background colour, and the page is then put in it.
+        window.Show();
         if (!await host.StartAsync())
         {
+            window.Hide();
             MessageBox.Show(Loc.Instance.T("client.app.noPage", ("folder", WebHost.WebFolder)), "CALVOVIK");
             Shutdown(1);
             return;
@@ -68,7 +70,6 @@ public sealed class App : Application
             if (restart) Process.Start(Environment.ProcessPath!)?.Dispose();
             window.Close();
         };
-        window.Show();
         await vm.StartAsync();
     }
 }
