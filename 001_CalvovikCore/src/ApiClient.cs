@@ -39,7 +39,8 @@ public sealed class ApiClient(Uri baseUri) : IDisposable
     public Task<Me?> MeDetailsAsync(string token) =>
         CallAsync<Me>(HttpMethod.Get, "api/account/me", token, nullOn: HttpStatusCode.Unauthorized);
 
-    public Task LogoutAsync(string token) => CallAsync<object>(HttpMethod.Post, "api/auth/logout", token, read: false);
+    public Task LogoutAsync(string token) =>
+        CallAsync(HttpMethod.Post, "api/auth/logout", token, read: _ => Task.FromResult<object?>(null));
 
     public async Task<ServerStatus> StatusAsync() => (await CallAsync<ServerStatus>(HttpMethod.Get, "api/status"))!;
 
@@ -55,22 +56,18 @@ public sealed class ApiClient(Uri baseUri) : IDisposable
     public Task<MapKey?> MapKeyAsync(string token) =>
         CallAsync<MapKey>(HttpMethod.Post, "api/map/key", token, nullOn: HttpStatusCode.NotFound);
 
-    public async Task<byte[]> DownloadPluginAsync()
-    {
-        byte[]? bytes = null;
-        await CallAsync<object>(HttpMethod.Get, "api/plugin/calvovik.dll", read: false,
-            content: async c => bytes = await c.ReadAsByteArrayAsync());
-        return bytes!;
-    }
+    public async Task<byte[]> DownloadPluginAsync() =>
+        (await CallAsync(HttpMethod.Get, "api/plugin/calvovik.dll", read: async c => (byte[]?)await c.ReadAsByteArrayAsync()))!;
 
     public void Dispose() => http.Dispose();
 
     /// <summary>
     /// One request. A <paramref name="nullOn"/> status answers null; any other failure status
     /// throws the server's <c>{"error": code}</c>, with the ticket of a <c>two factor required</c>.
+    /// The answer is read as JSON unless <paramref name="read"/> says otherwise.
     /// </summary>
     private async Task<T?> CallAsync<T>(HttpMethod method, string path, string? token = null, object? body = null,
-        HttpStatusCode? nullOn = null, bool read = true, Func<HttpContent, Task>? content = null) where T : class
+        HttpStatusCode? nullOn = null, Func<HttpContent, Task<T?>>? read = null) where T : class
     {
         using var request = new HttpRequestMessage(method, path);
         if (token is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
@@ -86,8 +83,8 @@ public sealed class ApiClient(Uri baseUri) : IDisposable
                 var error = await res.Content.ReadFromJsonAsync<ErrorBody>(Json);
                 throw new ApiException(error?.Error ?? "invalid response", res.StatusCode, challenge: error?.Challenge);
             }
-            if (content is not null) await content(res.Content);
-            return read ? await res.Content.ReadFromJsonAsync<T>(Json) ?? throw new ApiException("invalid response", status) : null;
+            if (read is not null) return await read(res.Content);
+            return await res.Content.ReadFromJsonAsync<T>(Json) ?? throw new ApiException("invalid response", status);
         }
         catch (HttpRequestException e) { throw new ApiException("unreachable", status, e); }
         // The caller never cancels, so a cancelled request is HttpClient's own timeout.

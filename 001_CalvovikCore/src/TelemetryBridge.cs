@@ -225,8 +225,7 @@ public sealed class TelemetryBridge(Uri socket, string token, int listenPort, in
         StateChanged?.Invoke(next);
     }
 
-    private Task<bool> SendAsync(object frame, bool force = false) =>
-        state == BridgeState.Connected || force ? SendRawAsync(JsonSerializer.Serialize(frame, Json), force) : Task.FromResult(false);
+    private Task<bool> SendAsync(object frame, bool force = false) => SendRawAsync(JsonSerializer.Serialize(frame, Json), force);
 
     private async Task<bool> SendRawAsync(string text, bool force = false)
     {
