@@ -12,6 +12,8 @@ namespace Calvovik.Core;
 /// </summary>
 public static class BrowserLogin
 {
+    private static readonly TimeSpan ConnectionTime = TimeSpan.FromSeconds(3);
+
     public static async Task<AuthResult> RunAsync(ApiClient api, Action<Uri> open, string? provider, string? view,
         string lang, CancellationToken ct)
     {
@@ -31,8 +33,14 @@ public static class BrowserLogin
             while (true)
             {
                 using var client = await listener.AcceptTcpClientAsync(ct);
-                if (await AnswerAsync(client.GetStream(), state, ct) is { } code)
-                    return await api.ExchangeCodeAsync(code);
+                // A browser's spare connection may sit idle or drop at once: each gets a few seconds,
+                // and one that fails or runs out of time is let go while the listener goes on.
+                using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                limit.CancelAfter(ConnectionTime);
+                string? code;
+                try { code = await AnswerAsync(client.GetStream(), state, limit.Token); }
+                catch (Exception e) when (e is IOException || e is OperationCanceledException && !ct.IsCancellationRequested) { continue; }
+                if (code is not null) return await api.ExchangeCodeAsync(code);
             }
         }
         finally

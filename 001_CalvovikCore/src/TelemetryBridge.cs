@@ -28,6 +28,8 @@ public sealed class TelemetryBridge(Uri socket, string token, int listenPort, in
     private ClientWebSocket? ws;
     private Task running = Task.CompletedTask;
     private BridgeState state = BridgeState.Stopped;
+    /// <summary>The reason that the last raised Waiting carried.</summary>
+    private string? waitingFor;
 
     private GameSession? target;
     private bool auto;
@@ -220,8 +222,9 @@ public sealed class TelemetryBridge(Uri socket, string token, int listenPort, in
 
     private void SetState(BridgeState next)
     {
-        if (state == next) return;
-        state = next;
+        // A wait for a new reason is raised again, so the driver sees what the server asks for now.
+        if (state == next && (next != BridgeState.Waiting || waitingFor == RejectReason)) return;
+        (state, waitingFor) = (next, RejectReason);
         StateChanged?.Invoke(next);
     }
 
@@ -248,7 +251,12 @@ public sealed class TelemetryBridge(Uri socket, string token, int listenPort, in
         while (true)
         {
             var r = await s.ReceiveAsync(buffer, ct);
-            if (r.MessageType == WebSocketMessageType.Close) return null;
+            if (r.MessageType == WebSocketMessageType.Close)
+            {
+                // The close is answered, so the server's own close ends cleanly and it can go on.
+                await s.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, ct);
+                return null;
+            }
             text.Write(buffer, 0, r.Count);
             if (r.EndOfMessage) return Encoding.UTF8.GetString(text.ToArray());
         }

@@ -33,7 +33,8 @@ public sealed class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        var web = new WebView2();
+        // The WebView2 takes the mouse wherever it lies, so it leaves the resize border free.
+        var web = new WebView2 { Margin = new Thickness(6) };
         var window = new Window
         {
             Title = "CALVOVIK", Width = 1200, Height = 780, MinWidth = 900, MinHeight = 600,
@@ -66,6 +67,9 @@ public sealed class App : Application
             // The close waits for the model to let go of the server, the game's port and the updater.
             ce.Cancel = closing = true;
             await vm.ShutdownAsync();
+            // WPF refuses a Close while this Closing event still runs, as it does when the
+            // shutdown had nothing to wait for; the close runs once the event has returned.
+            await Task.Yield();
             // The new instance starts only once this one has let go of the game's port.
             if (restart) Process.Start(Environment.ProcessPath!)?.Dispose();
             window.Close();

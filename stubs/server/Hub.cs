@@ -55,21 +55,23 @@ public static class Hub
         var me = new Driver(socket, account!);
         Driver[] older;
         lock (drivers) { older = drivers.Where(d => d.Account == account).ToArray(); drivers.RemoveAll(older.Contains); drivers.Add(me); }
-        foreach (var old in older)
-        {
-            await old.SendAsync(new { t = "reject", reason = "replaced" });
-            await old.Socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "replaced", default);
-        }
-
-        await me.SendAsync(new { t = "welcome" });
-        await SendChatStateAsync(me, world);
-        foreach (var channel in new[] { "global", "vtc" })
-            await me.SendAsync(new { t = "chat.history", channel, messages = Visible(me, channel) });
-        await me.SendAsync(Convoys(me, world));
-        await me.SendAsync(Contracts(me, world));
-        await me.SendAsync(new { t = "economy", balance = account!.Balance, entries = account.Ledger });
         try
         {
+            foreach (var old in older)
+            {
+                await old.SendAsync(new { t = "reject", reason = "replaced" });
+                // A replaced client that doesn't answer the close must not keep this one out.
+                try { await old.Socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "replaced", default); }
+                catch (Exception e) when (e is WebSocketException or IOException or ObjectDisposedException) { }
+            }
+
+            await me.SendAsync(new { t = "welcome" });
+            await SendChatStateAsync(me, world);
+            foreach (var channel in new[] { "global", "vtc" })
+                await me.SendAsync(new { t = "chat.history", channel, messages = Visible(me, channel) });
+            await me.SendAsync(Convoys(me, world));
+            await me.SendAsync(Contracts(me, world));
+            await me.SendAsync(new { t = "economy", balance = account!.Balance, entries = account.Ledger });
             while (await ReceiveAsync(socket) is { } frame) await HandleAsync(me, frame, world);
         }
         finally { lock (drivers) drivers.Remove(me); }

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Calvovik.Core;
 
@@ -80,7 +81,20 @@ public sealed class ApiTests : IAsyncLifetime
     {
         using var api = new ApiClient(server.Base);
         var opened = new List<Uri>();
-        var result = await BrowserLogin.RunAsync(api, Browser("jan_steam", opened), "steam", null, "cs", CancellationToken.None);
+        // Before the redirect, the browser opens spare connections: one that drops at once, one that stays idle.
+        using var idle = new TcpClient();
+        var browser = Browser("jan_steam", opened);
+        void Open(Uri uri)
+        {
+            var back = new Uri(Uri.UnescapeDataString(Regex.Match(uri.Query, "return=([^&]+)").Groups[1].Value));
+            using var reset = new TcpClient("127.0.0.1", back.Port);
+            reset.Client.LingerState = new LingerOption(true, 0);
+            reset.Close();
+            idle.Connect("127.0.0.1", back.Port);
+            browser(uri);
+        }
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var result = await BrowserLogin.RunAsync(api, Open, "steam", null, "cs", limit.Token);
         Assert.Equal("jan", result.Account.Name);
         Assert.Equal("/login", opened[0].AbsolutePath);
         Assert.Contains("provider=steam&lang=cs&return=", opened[0].Query);

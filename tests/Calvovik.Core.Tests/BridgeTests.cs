@@ -29,7 +29,7 @@ public sealed class BridgeTests : IAsyncLifetime
     {
         var b = new TelemetryBridge(ServerAddress.DriverSocket(server.Base), token, listen, game) { SteamId = () => steamId };
         bridges.Add(b);
-        b.StateChanged += s => seen.Enqueue("state:" + s);
+        b.StateChanged += s => seen.Enqueue($"state:{s}:{b.RejectReason}");
         b.ChatReceived += j => seen.Enqueue("chat:" + j);
         b.ConvoysReceived += j => seen.Enqueue("convoys:" + j);
         b.EconomyReceived += j => seen.Enqueue("economy:" + j);
@@ -79,20 +79,22 @@ public sealed class BridgeTests : IAsyncLifetime
         var jan = await TokenAsync("jan");
         var waiting = new ConcurrentQueue<string>();
         var noSteam = Start(jan, waiting, StandIn.FreePort(udp: true), StandIn.FreePort(udp: true), steamId: null);
-        await Seen(waiting, "state:Waiting");
-        Assert.Equal("steam not running", noSteam.RejectReason);
+        await Seen(waiting, "state:Waiting", "steam not running");
+        // Another Steam account signs in while the bridge waits: the new reason is raised too.
+        noSteam.SteamId = () => "76561197960265730";
+        await Seen(waiting, "state:Waiting", "steam mismatch");
 
         var refused = new ConcurrentQueue<string>();
-        var bogus = Start("bogus", refused, StandIn.FreePort(udp: true), StandIn.FreePort(udp: true));
-        await Seen(refused, "state:Rejected");
-        Assert.Equal("invalid session", bogus.RejectReason);
+        Start("bogus", refused, StandIn.FreePort(udp: true), StandIn.FreePort(udp: true));
+        await Seen(refused, "state:Rejected", "invalid session");
 
         var first = new ConcurrentQueue<string>();
-        var older = Start(jan, first, StandIn.FreePort(udp: true), StandIn.FreePort(udp: true));
+        Start(jan, first, StandIn.FreePort(udp: true), StandIn.FreePort(udp: true));
         await Seen(first, "state:Connected");
-        Start(jan, new ConcurrentQueue<string>(), StandIn.FreePort(udp: true), StandIn.FreePort(udp: true));
-        await Seen(first, "state:Rejected");
-        Assert.Equal("replaced", older.RejectReason);
+        var second = new ConcurrentQueue<string>();
+        Start(jan, second, StandIn.FreePort(udp: true), StandIn.FreePort(udp: true));
+        await Seen(first, "state:Rejected", "replaced");
+        await Seen(second, "state:Connected");
         // The lost connection empties the books.
         for (var i = 0; i < 100 && first.Last(s => s.StartsWith("chat:")) != "chat:"; i++) await Task.Delay(50);
         Assert.Equal("chat:", first.Last(s => s.StartsWith("chat:")));
