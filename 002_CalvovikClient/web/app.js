@@ -4,25 +4,45 @@
 const host = window.chrome.webview;
 const $ = id => document.getElementById(id);
 let texts = {}, state = null, chat = null, convoys = null, contracts = null, economy = null;
-let tab = "global", chatErrors = 0;
+let tab = "global", mapUrl = null;
+// The refusal counts last drawn, the form values last drawn, and each notice line's key and detail.
+const errorsSeen = {}, drawn = {}, notices = {};
 
 const t = (key, fallback) => texts[key] ?? fallback ?? key;
 const send = (name, fields) => host.postMessage({ type: "command", name, ...fields });
 const esc = s => String(s ?? "").replace(/[&<>"']/g, c => "&#" + c.charCodeAt(0) + ";");
 const when = iso => iso ? new Date(iso).toLocaleString(texts.lang) : "";
 
+// A notice line keeps its key, so a language switch draws it again in the new language.
+function notice(id, key = null, detail = "") {
+  notices[id] = [key, detail];
+  $(id).textContent = key ? t(key) + detail : "";
+}
+
+// A book's refusal is drawn only when it counts a new one, so a line the driver has since cleared stays clear.
+function refusal(id, book) {
+  if (!book || book.errors === errorsSeen[id]) return;
+  errorsSeen[id] = book.errors;
+  notice(id, book.error ? "client.ui.error" : null, " " + book.error);
+}
+
 host.addEventListener("message", e => {
   const m = e.data;
   switch (m.type) {
-    case "texts": texts = { ...m.strings, lang: m.lang }; document.documentElement.lang = m.lang; label(); break;
+    case "texts":
+      texts = { ...m.strings, lang: m.lang };
+      document.documentElement.lang = m.lang;
+      label();
+      for (const [id, [key, detail]] of Object.entries(notices)) notice(id, key, detail);
+      break;
     case "state": state = m.state; break;
     case "chat": chat = m.chat; break;
     case "convoys": convoys = m.convoys; break;
     case "contracts": contracts = m.contracts; break;
     case "economy": economy = m.economy; break;
-    case "chatNotSent": $("chatError").textContent = t("client.ui.notSent"); return;
-    case "convoyNotSent": $("convoyError").textContent = t("client.ui.notSent"); return;
-    case "contractNotSent": $("contractError").textContent = t("client.ui.notSent"); return;
+    case "chatNotSent": notice("chatError", "client.ui.notSent"); return;
+    case "convoyNotSent": notice("convoyError", "client.ui.notSent"); return;
+    case "contractNotSent": notice("contractError", "client.ui.notSent"); return;
   }
   draw();
 });
@@ -43,15 +63,17 @@ function draw() {
   $("version").textContent = s.version;
   $("login").hidden = s.loggedIn;
   $("dash").hidden = !s.loggedIn;
-  document.body.classList.toggle("maximized", s.maximized);
+  $("maximize").dataset.t = s.maximized ? "client.ui.restore" : "client.ui.maximize";
+  $("maximize").title = t($("maximize").dataset.t);
+  $("maximize").textContent = s.maximized ? "\u29C9" : "\u25A1";
   s.loggedIn ? drawDash(s) : drawLogin(s);
   list("language", s.languages, l => `<option value="${esc(l.code)}"${l.code === s.language ? " selected" : ""}>${esc(l.name)}</option>`);
 }
 
 function drawLogin(s) {
-  // A field the driver is typing in keeps what is typed.
+  // A field keeps what the driver typed until the state's own value changes; one being typed in keeps it anyway.
   for (const [id, value] of [["server", s.serverUrl], ["driver", s.driverName]])
-    if (document.activeElement !== $(id)) $(id).value = value;
+    if (drawn[id] !== value && document.activeElement !== $(id)) $(id).value = drawn[id] = value;
   for (const el of $("login").querySelectorAll("input, button:not([data-cmd=cancelBrowserLogin])")) el.disabled = s.busy || s.waiting;
   $("signin").hidden = s.needsCode;
   $("codeForm").hidden = !s.needsCode;
@@ -91,6 +113,9 @@ function drawDash(s) {
     .map(([k, v]) => `${esc(t(k))}: ${esc(v ?? "–")}`).join("<br>")
     + (s.steamStatus ? `<br><span class="${s.steamStatus === "ok" ? "good" : s.requireSteam ? "bad" : "warn"}">${esc(t("client.ui.steamStatus." + s.steamStatus))}</span>` : "") : "";
   $("liveMap").disabled = !s.liveMapUrl;
+  // The frame loads again only for a new address, so a push doesn't reset the map.
+  $("mapPanel").hidden = !s.liveMapUrl;
+  if (s.liveMapUrl && s.liveMapUrl !== mapUrl) $("map").src = mapUrl = s.liveMapUrl;
   $("support").hidden = !s.supportUrl;
   drawChat();
   drawConvoys();
@@ -110,7 +135,7 @@ function drawChat() {
   $("muted").textContent = c.muted ? t("client.ui.chat.muted") + " " + c.muted.reason : "";
   $("chatForm").hidden = !!c.muted;
   $("chatText").maxLength = c.maxLength;
-  if (c.errors !== chatErrors) { chatErrors = c.errors; $("chatError").textContent = c.error ? t("client.ui.error") + " " + c.error : ""; }
+  refusal("chatError", c);
 }
 
 function drawConvoys() {
@@ -119,10 +144,10 @@ function drawConvoys() {
     : items.map(i => `<li${i.mine ? ' class="mine"' : ""}>${row(i)} <button data-${kind}="${esc(i.id)}" data-join="${!i.mine}">${esc(t(i.mine ? "client.ui.leave" : "client.ui.join"))}</button></li>`).join("");
   $("convoys").innerHTML = rows(convoys ? convoys.items : null, "convoy", c => `<b>${esc(c.title)}</b> ${esc(c.start)} → ${esc(c.destination)}
     <small>${esc(when(c.startsAt))} · ${esc(c.members.map(m => m.name).join(", "))}</small>`);
-  $("convoyError").textContent = convoys?.error ? t("client.ui.error") + " " + convoys.error : "";
+  refusal("convoyError", convoys);
   $("contracts").innerHTML = rows(contracts ? contracts.items : null, "contract", k => `<b>${esc(k.title)}</b>
     ${k.from ? `${esc(k.from)} → ${esc(k.to)}` : ""} ${k.reward != null ? `<small>${esc(k.reward)}</small>` : ""}`);
-  $("contractError").textContent = contracts?.error ? t("client.ui.error") + " " + contracts.error : "";
+  refusal("contractError", contracts);
   $("balance").textContent = economy ? `${t("client.ui.balance")}: ${economy.balance.toLocaleString(texts.lang)}` : t("client.ui.loading");
   list("ledger", economy?.entries, e => `<li class="${e.amount < 0 ? "bad" : "good"}"><small>${esc(when(e.at))}</small> ${esc(e.kind)} ${e.amount.toLocaleString(texts.lang)}</li>`);
 }
@@ -136,8 +161,8 @@ document.addEventListener("click", e => {
   else if (d.login) send("browserLogin", { provider: d.provider ?? null, view: d.login });
   else if (d.tab) { tab = d.tab; draw(); }
   else if (d.url) { e.preventDefault(); send("openUrl", { url: d.url }); }
-  else if (d.convoy) send(d.join === "true" ? "convoyJoin" : "convoyLeave", { id: d.convoy });
-  else if (d.contract) send(d.join === "true" ? "contractJoin" : "contractLeave", { id: d.contract });
+  else if (d.convoy) { notice("convoyError"); send(d.join === "true" ? "convoyJoin" : "convoyLeave", { id: d.convoy }); }
+  else if (d.contract) { notice("contractError"); send(d.join === "true" ? "contractJoin" : "contractLeave", { id: d.contract }); }
   else if (el.id === "support") send("openUrl", { url: state.supportUrl });
   else if (el.id === "setServer") send("setServerUrl", { url: $("server").value });
 });
@@ -153,7 +178,7 @@ $("chatForm").addEventListener("submit", e => {
   const text = $("chatText").value.trim();
   if (text) send("chatSend", { channel: tab, text });
   $("chatText").value = "";
-  $("chatError").textContent = "";
+  notice("chatError");
 });
 $("autoJoin").addEventListener("change", e => send("setAutoJoin", { value: e.target.checked }));
 $("servers").addEventListener("change", e => send("setServer", { key: e.target.value }));

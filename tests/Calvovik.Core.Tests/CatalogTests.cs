@@ -9,7 +9,7 @@ public class CatalogTests
     static readonly string Root = FindRoot(AppContext.BaseDirectory);
     static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "Calvovik.slnx")) ? dir : FindRoot(Path.GetDirectoryName(dir)!);
 
-    /// <summary>The key literals in the first argument of each call to Text.Of, L.T or Loc.Instance.T.</summary>
+    /// <summary>The key literals in the first argument of each call to Text.Of, L.T or Loc.Instance.T, and in the page.</summary>
     static IEnumerable<string> KeysInCode()
     {
         foreach (var file in new[] { "001_CalvovikCore", "002_CalvovikClient" }
@@ -29,6 +29,10 @@ public class CatalogTests
         var api = File.ReadAllText(Path.Combine(Root, "001_CalvovikCore", "src", "ApiException.cs"));
         foreach (Match code in Regex.Matches(Regex.Match(api, @"KnownCodes =[^;]*;").Value, "\"([^\"]+)\""))
             yield return "core.api." + code.Groups[1].Value;
+        // The page's own labels: each whole key literal in its HTML and script.
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(Root, "002_CalvovikClient", "web")))
+            foreach (Match key in Regex.Matches(File.ReadAllText(file), "\"(client\\.[\\w.]*\\w)\""))
+                yield return key.Groups[1].Value;
     }
 
     [Theory]
@@ -41,6 +45,7 @@ public class CatalogTests
         var keys = KeysInCode().Distinct().ToList();
         Assert.Contains("client.log.launchingJoin", keys);
         Assert.Contains("core.api.wrong code", keys);
+        Assert.Contains("client.ui.restore", keys);
         Assert.Equal([], keys.Where(k => string.IsNullOrWhiteSpace(catalog.GetValueOrDefault(k))));
     }
 }
