@@ -119,7 +119,7 @@ app.MapGet("api/plugin/calvovik.dll", () =>
 app.MapGet("api/client/{**path}", (string path) =>
 {
     var file = updates is null ? null : Path.GetFullPath(Path.Combine(updates, path));
-    return file is not null && file.StartsWith(Path.GetFullPath(updates!) + Path.DirectorySeparatorChar) && File.Exists(file)
+    return file is not null && file.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(updates!)) + Path.DirectorySeparatorChar) && File.Exists(file)
         ? Results.File(file, "application/octet-stream") : Results.NotFound();
 });
 
@@ -178,9 +178,66 @@ app.Map("ws/driver", async (HttpContext c) =>
 });
 
 // The live map: the last telemetry of every connected driver.
-app.MapGet("map", () => Results.Content("<!doctype html><meta charset=\"utf-8\"><title>CALVOVIK stand-in: map</title><h1>Drivers</h1><ul>"
-    + string.Concat(Hub.Drivers.Select(d => $"<li>{WebUtility.HtmlEncode(d.Account.Name)}: {WebUtility.HtmlEncode(d.Telemetry?.ToJsonString() ?? "no data")}</li>"))
-    + "</ul>", "text/html"));
+app.MapGet("map", () => Results.Content(Website.Page("Drivers", "<ul>"
+    + string.Concat(Hub.Drivers.Select(d => $"<li>{E(d.Account.Name)}: {E(d.Telemetry?.ToJsonString() ?? "no data")}</li>"))
+    + "</ul>"), "text/html"));
+
+// The website's pages behind the client's "On the website" buttons: what the stand-in holds.
+string E(object? s) => WebUtility.HtmlEncode(s?.ToString() ?? "");
+string Rows(JsonArray rows, Func<JsonNode, string> row) => "<ul>" + string.Concat(rows.Select(r => $"<li>{row(r!)}</li>")) + "</ul>";
+string Names(JsonNode? names) => E(string.Join(", ", names!.AsArray().Select(n => (string?)n)));
+
+app.MapGet("convoys", () =>
+{
+    lock (world)
+        return Results.Content(Website.Page("Convoys", Rows(world.Convoys, c =>
+            $"<b>{E(c["title"])}</b> {E(c["start"])} → {E(c["destination"])}, {E(c["startsAt"])}; members: {Names(c["members"])}")), "text/html");
+});
+
+app.MapGet("contracts", () =>
+{
+    lock (world)
+        return Results.Content(Website.Page("Contracts", Rows(world.Contracts, k =>
+            $"<b>{E(k["title"])}</b> {E(k["from"])} → {E(k["to"])}, reward {E(k["reward"])}; drivers: {Names(k["drivers"])}")), "text/html");
+});
+
+// The economy page, with the stand-in's one way to move money: a form that books an entry on a driver's account.
+IResult Economy(string? problem = null)
+{
+    lock (world)
+        return Results.Content(Website.Page("Economy", $"<p class=\"problem\">{E(problem)}</p>"
+            + "<form method=\"post\" action=\"/economy\"><label>Driver <input name=\"name\"></label> <label>Amount <input name=\"amount\"></label>"
+            + " <label>Kind <input name=\"kind\"></label> <button type=\"submit\">Book</button></form>"
+            + string.Concat(world.Accounts.Select(a => $"<h2>{E(a.Name)}: {a.Balance}</h2>"
+                + Rows(a.Ledger, e => $"{E(e["at"])} {E(e["kind"])} {E(e["amount"])}")))), "text/html", statusCode: problem is null ? 200 : 400);
+}
+
+app.MapGet("economy", () => Economy());
+
+app.MapPost("economy", async (HttpRequest r) =>
+{
+    var f = await r.ReadFormAsync();
+    var kind = f["kind"].ToString().Trim();
+    JsonObject entry;
+    Account? account;
+    lock (world)
+    {
+        account = world.Find(f["name"]);
+        if (account is null) return Economy("unknown driver");
+        if (!long.TryParse(f["amount"], out var amount) || kind == "") return Economy("the amount is a whole number and the kind is not blank");
+        entry = new JsonObject
+        {
+            ["id"] = account.Ledger.Select(e => (long)e!["id"]!).DefaultIfEmpty().Max() + 1,
+            ["at"] = DateTime.UtcNow.ToString("O"), ["kind"] = kind, ["amount"] = amount,
+        };
+        account.Ledger.Insert(0, entry);
+        account.Balance += amount;
+    }
+    // The driver's client, when connected, gets the entry at once.
+    foreach (var d in Hub.Drivers.Where(d => d.Account == account))
+        await d.SendAsync(new { t = "economy.entry", balance = account.Balance, entry });
+    return Results.Redirect("/economy");
+});
 
 app.Run();
 

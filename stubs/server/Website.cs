@@ -1,10 +1,14 @@
-// Stand-in for the network's website: the plainest sign-in form, not the real site.
+// Stand-in for the network's website: the plainest sign-in form and pages, not the real site.
 using System.Net;
 
 namespace Calvovik.StubServer;
 
 public static class Website
 {
+    /// <summary>One plain page of the stand-in's website.</summary>
+    public static string Page(string title, string body) =>
+        $"<!doctype html><meta charset=\"utf-8\"><title>CALVOVIK stand-in: {title}</title><h1>{title}</h1>{body}";
+
     public static string Form(string view, string? provider, string? back, string? state, string? problem)
     {
         string E(string? s) => WebUtility.HtmlEncode(s ?? "");

@@ -58,6 +58,14 @@ public sealed class BridgeTests : IAsyncLifetime
         await Seen(seen, "state:Connected");
         await Seen(seen, "chat:", "chat.state");
         await Seen(seen, "economy:", "125000");
+        // An entry booked on the stand-in's economy page reaches the connected driver at once.
+        using var http = new HttpClient();
+        (await http.PostAsync(new Uri(server.Base, "economy"), new FormUrlEncodedContent(
+            new Dictionary<string, string> { ["name"] = "jan", ["amount"] = "-2500", ["kind"] = "toll" }))).EnsureSuccessStatusCode();
+        await Seen(seen, "economy:", "economy.entry");
+        var economy = new EconomyBook();
+        foreach (var frame in seen.Where(s => s.StartsWith("economy:"))) economy.Handle(frame["economy:".Length..]);
+        Assert.Equal((122500, "toll", -2500), (economy.Balance, economy.Entries[0].Kind, economy.Entries[0].Amount));
         Assert.True(await bridge.SendChatAsync("chat.send", "vtc", "hello convoy"));
         await Seen(seen, "chat:", "hello convoy");
         Assert.True(await bridge.SendConvoyAsync("convoy.join", "c2"));
@@ -67,7 +75,6 @@ public sealed class BridgeTests : IAsyncLifetime
         using var game = new UdpClient();
         await game.SendAsync(Encoding.UTF8.GetBytes("""{"t":"telemetry","speed":77}"""), new IPEndPoint(IPAddress.Loopback, listen));
         await Seen(seen, "data:True");
-        using var http = new HttpClient();
         for (var i = 0; i < 50 && !(await http.GetStringAsync(new Uri(server.Base, "map"))).Contains("speed"); i++) await Task.Delay(100);
         Assert.Contains("jan: {&quot;t&quot;:&quot;telemetry&quot;,&quot;speed&quot;:77}", await http.GetStringAsync(new Uri(server.Base, "map")));
         await Seen(seen, "data:False", seconds: 8);
