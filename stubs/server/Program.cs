@@ -218,24 +218,24 @@ app.MapPost("economy", async (HttpRequest r) =>
 {
     var f = await r.ReadFormAsync();
     var kind = f["kind"].ToString().Trim();
-    JsonObject entry;
     Account? account;
+    object pushed;
     lock (world)
     {
         account = world.Find(f["name"]);
         if (account is null) return Economy("unknown driver");
-        if (!long.TryParse(f["amount"], out var amount) || kind == "") return Economy("the amount is a whole number and the kind is not blank");
-        entry = new JsonObject
+        if (!long.TryParse(f["amount"], out var amount) || kind == "") return Economy("a whole amount and a kind are needed");
+        var entry = new JsonObject
         {
             ["id"] = account.Ledger.Select(e => (long)e!["id"]!).DefaultIfEmpty().Max() + 1,
             ["at"] = DateTime.UtcNow.ToString("O"), ["kind"] = kind, ["amount"] = amount,
         };
         account.Ledger.Insert(0, entry);
         account.Balance += amount;
+        pushed = new { t = "economy.entry", balance = account.Balance, entry };
     }
     // The driver's client, when connected, gets the entry at once.
-    foreach (var d in Hub.Drivers.Where(d => d.Account == account))
-        await d.SendAsync(new { t = "economy.entry", balance = account.Balance, entry });
+    foreach (var d in Hub.Drivers.Where(d => d.Account == account)) await d.SendAsync(pushed);
     return Results.Redirect("/economy");
 });
 
