@@ -11,12 +11,12 @@ namespace Calvovik.Core;
 public static class GameServerChoice
 {
 	//! A running server, preferably one with a seat to spare, otherwise the
-	//! nearest running one.
+	//! nearest running one; null when none is running.
 	//!
 	//! `preferred` is the key the player picked last time; while that server is
 	//! still running it is kept. A server that has stopped isn't one anyone can
 	//! join, so that drops the preference.
-	public static GameServer Choose(
+	public static GameServer? Choose(
 		IReadOnlyList<GameServer> servers,
 		IReadOnlyDictionary<string, int?> pings,
 		string? preferred)

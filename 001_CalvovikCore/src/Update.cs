@@ -154,8 +154,8 @@ public sealed partial class Updater : IDisposable
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 var old = File.Exists(target) ? MoveAside(target) : null;
                 // The entry is recorded with Added=false before copying, so a failed copy still
-                // restores the old file. It flips to true only after the copy, so rollback deletes
-                // only files this run wrote.
+                // restores the old file, over whatever part of the new one it wrote. It flips to
+                // true only after the copy, so rollback deletes only files this run wrote.
                 state.Add((target, old, false));
                 // Copy without overwrite works because the previous target was just moved aside. A
                 // leftover file at the target makes the copy fail and triggers rollback.
@@ -180,7 +180,7 @@ public sealed partial class Updater : IDisposable
             {
                 var (target, old, added) = state[i];
                 try { if (added && File.Exists(target)) File.Delete(target);
-                    if (old != null) File.Move(old, target); }
+                    if (old != null) File.Move(old, target, overwrite: true); }
                 catch (Exception re) when (re is IOException or UnauthorizedAccessException) { }
             }
             throw new UpdateException("apply_failed", e);
@@ -255,9 +255,11 @@ public sealed partial class Updater : IDisposable
     private string TargetOf(string path)
     {
         var full = Path.GetFullPath(Path.Combine(installDir, path.Replace('/', Path.DirectorySeparatorChar)));
-        // The trailing separator stops a sibling such as "game2" passing for "game". A path that
-        // resolves to installDir itself is rejected.
-        if (!full.StartsWith(installDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        // The trailing separator stops a sibling such as "game2" passing for "game". A folder
+        // given with one, such as AppContext.BaseDirectory or a drive root, already has it. A
+        // path that resolves to installDir itself is rejected.
+        var root = Path.EndsInDirectorySeparator(installDir) ? installDir : installDir + Path.DirectorySeparatorChar;
+        if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
             throw new UpdateException("bad_manifest", null);
         return full;
     }

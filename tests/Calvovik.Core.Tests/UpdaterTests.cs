@@ -39,7 +39,7 @@ public sealed class UpdaterTests : IDisposable
         served["api/client/manifest.sig"] = Encoding.ASCII.GetBytes(Convert.ToBase64String(key.SignData(manifest, HashAlgorithmName.SHA256)) + "\n");
     }
 
-    Updater Make(string? publicKey = null) => new(new Uri("http://127.0.0.1:5080/"), dir,
+    Updater Make(string? publicKey = null, string? folder = null) => new(new Uri("http://127.0.0.1:5080/"), folder ?? dir,
         publicKey ?? Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()), new Version(0, 1, 0), new Files(served));
 
     [Fact]
@@ -55,6 +55,9 @@ public sealed class UpdaterTests : IDisposable
         Assert.True(info.Required);
         Assert.Equal(2, info.Needed.Count);
         Assert.Equal(13, info.DownloadBytes);
+        // The program passes AppContext.BaseDirectory, which ends in a separator.
+        using (var trailing = Make(folder: dir + Path.DirectorySeparatorChar))
+            Assert.Equal(2, (await trailing.CheckAsync())!.Needed.Count);
 
         var progress = new List<double>();
         await updater.DownloadAsync(info, new Progress<double>(progress.Add));
