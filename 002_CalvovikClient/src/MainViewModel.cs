@@ -1360,6 +1360,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             }
             pendingUpdate = info;
             updateError = null;
+            Notify(nameof(UpdateErrorText));
             UpdateState = "ready";
             // Applies at once unless the game is running, in which case the state becomes waiting.
             TryApplyUpdate(now: false);
