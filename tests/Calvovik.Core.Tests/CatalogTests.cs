@@ -12,8 +12,8 @@ public class CatalogTests
     /// <summary>The key literals in the first argument of each call to Text.Of, L.T or Loc.Instance.T, and in the page.</summary>
     static IEnumerable<string> KeysInCode()
     {
-        foreach (var file in new[] { "001_CalvovikCore", "002_CalvovikClient" }
-            .SelectMany(p => Directory.EnumerateFiles(Path.Combine(Root, p, "src"), "*.cs")))
+        foreach (var file in new[] { "Calvovik.Core", "Calvovik.Client" }
+            .SelectMany(p => Directory.EnumerateFiles(Path.Combine(Root, p), "*.cs")))
         {
             var code = File.ReadAllText(file);
             foreach (Match call in Regex.Matches(code, @"(?<![\w.])(Text\.Of|L\.T|Loc\.Instance\.T)\("))
@@ -26,11 +26,11 @@ public class CatalogTests
                     yield return key.Groups[1].Value;
             }
         }
-        var api = File.ReadAllText(Path.Combine(Root, "001_CalvovikCore", "src", "ApiException.cs"));
+        var api = File.ReadAllText(Path.Combine(Root, "Calvovik.Core", "ApiException.cs"));
         foreach (Match code in Regex.Matches(Regex.Match(api, @"KnownCodes =[^;]*;").Value, "\"([^\"]+)\""))
             yield return "core.api." + code.Groups[1].Value;
         // The page's own labels: each whole key literal in its HTML and script.
-        foreach (var file in Directory.EnumerateFiles(Path.Combine(Root, "002_CalvovikClient", "web")))
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(Root, "Calvovik.Client", "web")))
             foreach (Match key in Regex.Matches(File.ReadAllText(file), "\"(client\\.[\\w.]*\\w)\""))
                 yield return key.Groups[1].Value;
     }
@@ -41,7 +41,7 @@ public class CatalogTests
     public void EveryKeyInCodeHasText(string language)
     {
         var catalog = JsonSerializer.Deserialize<Dictionary<string, string>>(
-            File.ReadAllText(Path.Combine(Root, "002_CalvovikClient", "catalog", language + ".json")))!;
+            File.ReadAllText(Path.Combine(Root, "Calvovik.Client", "catalog", language + ".json")))!;
         var keys = KeysInCode().Distinct().ToList();
         Assert.Contains("client.log.launchingJoin", keys);
         Assert.Contains("core.api.wrong code", keys);
