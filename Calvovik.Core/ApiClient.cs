@@ -6,7 +6,7 @@ using System.Text.Json;
 namespace Calvovik.Core;
 
 /// <summary>
-/// The network's HTTP API (protocol.md §1). Every failure comes out as an <see cref="ApiException"/>
+/// The network's HTTP API. Every failure comes out as an <see cref="ApiException"/>
 /// whose code the catalog knows: the server's own, or <c>unreachable</c>, <c>timeout</c> and
 /// <c>invalid response</c> for what went wrong on the way.
 /// </summary>

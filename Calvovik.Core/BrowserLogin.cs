@@ -6,7 +6,7 @@ using System.Text;
 namespace Calvovik.Core;
 
 /// <summary>
-/// Sign-in through the website (protocol.md §2): the site's own page opens in the browser and,
+/// Sign-in through the website: the site's own page opens in the browser and,
 /// once the driver is through, sends the browser back to a one-time listener on this machine
 /// with a code that the API trades for a session.
 /// </summary>

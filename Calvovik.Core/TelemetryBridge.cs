@@ -8,7 +8,7 @@ using System.Text.Json.Serialization;
 namespace Calvovik.Core;
 
 /// <summary>
-/// The live half of the client (protocol.md §3–4): the driver socket to the server, and the
+/// The live half of the client: the driver socket to the server, and the
 /// game's plugin over UDP on this machine. Telemetry goes from the game to the server; the
 /// server's chat, convoy, contract and economy frames come out as events; join requests go to
 /// the game. Events are raised on background threads.

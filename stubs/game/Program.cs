@@ -1,4 +1,4 @@
-// Stand-in for the game with the CALVOVIK plugin (protocol.md §4): not the game. It sends a
+// Stand-in for the game with the CALVOVIK plugin: not the game. It sends a
 // telemetry datagram each second to the client on 127.0.0.1:30001, and answers each join request
 // it gets on 30002 with "joining", then "joined", for that id and port.
 using System.Net;

@@ -1,4 +1,4 @@
-// Stand-in for the network's server: the driver sockets (protocol.md §3). Not the real server.
+// Stand-in for the network's server: the driver sockets. Not the real server.
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;

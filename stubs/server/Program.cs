@@ -1,4 +1,4 @@
-// Stand-in for the network's server (protocol.md §1–2): not the real server. It answers the
+// Stand-in for the network's server: not the real server. It answers the
 // client's API from the in-memory state seeded by seed.json, serves the website's sign-in pages,
 // and serves updates from the folder given with --updates.
 using System.Net;
@@ -123,7 +123,7 @@ app.MapGet("api/client/{**path}", (string path) =>
         ? Results.File(file, "application/octet-stream") : Results.NotFound();
 });
 
-// The website's sign-in pages (protocol.md §2): a form, then back to the client with a one-time code.
+// The website's sign-in pages: a form, then back to the client with a one-time code.
 app.MapGet("{view:regex(^(login|register)$)}", (string view, HttpRequest r) =>
     Results.Content(Website.Form(view, r.Query["provider"], r.Query["return"], r.Query["state"], null), "text/html"));
 
