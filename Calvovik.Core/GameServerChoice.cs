@@ -2,20 +2,18 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Diagnostics;
-using System.Linq;
-using Calvovik.Core;
 
 namespace Calvovik.Core;
 
-//! Picking a server from the list, and timing one.
+/// Picking a server from the list, and timing one.
 public static class GameServerChoice
 {
-	//! A running server, preferably one with a seat to spare, otherwise the
-	//! nearest running one; null when none is running.
-	//!
-	//! `preferred` is the key the player picked last time; while that server is
-	//! still running it is kept. A server that has stopped isn't one anyone can
-	//! join, so that drops the preference.
+	/// A running server, preferably one with a seat to spare, otherwise the
+	/// nearest running one; null when none is running.
+	///
+	/// <c>preferred</c> is the key the player picked last time; while that server is
+	/// still running it is kept. A server that has stopped isn't one anyone can
+	/// join, so that drops the preference.
 	public static GameServer? Choose(
 		IReadOnlyList<GameServer> servers,
 		IReadOnlyDictionary<string, int?> pings,
@@ -38,8 +36,8 @@ public static class GameServerChoice
 			?? running.OrderBy(ping).FirstOrDefault();
 	}
 
-	//! Split `addr:port` into host and port. The port is optional, and an IPv6
-	//! address needs brackets to carry one.
+	/// Split <c>addr:port</c> into host and port. The port is optional, and an IPv6
+	/// address needs brackets to carry one.
 	public static (string Addr, int? Port)? ParseTarget(string target)
 	{
 		target = target.Trim();
@@ -72,8 +70,8 @@ public static class GameServerChoice
 		return (target[..split], port);
 	}
 
-	//! Best round-trip time we can see, or null when `target` is unreachable at
-	//! all. With a port it times a TCP connect, without one an ICMP ping.
+	/// Best round-trip time we can see, or null when <c>target</c> is unreachable at
+	/// all. With a port it times a TCP connect, without one an ICMP ping.
 	public static async Task<int?> PingAsync(
 		string target, int tries = 3, TimeSpan? timeout = null, CancellationToken ct = default)
 	{

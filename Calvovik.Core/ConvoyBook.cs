@@ -3,25 +3,25 @@ using System.Text.Json;
 
 namespace Calvovik.Core;
 
-/** One ride, as the server sends it. [CanManage] is the server's say-so. */
+/// One ride, as the server sends it. <c>CanManage</c> is the server's say-so.
 public sealed record Convoy(string Id, string Title, string Description, string Start, string Destination,
     string StartsAt, string EndsAt, string? Game, ChatVtc? Vtc, string Organiser, string State,
     IReadOnlyList<ConvoyMember> Members, bool Mine, bool Organising, bool CanManage);
 
-/** The rides the server last listed: {t:"convoys"} replaces the whole list. */
+/// The rides the server last listed: {t:"convoys"} replaces the whole list.
 public sealed class ConvoyBook
 {
     private List<Convoy> list = [];
 
-    /** True once the server has said its word; {t:"convoy.error"} forgets nothing. */
+    /// True once the server has said its word; {t:"convoy.error"} forgets nothing.
     public bool Available { get; private set; }
 
     public IReadOnlyList<Convoy> Convoys => list;
 
-    /** The reason of the last failed request. */
+    /// The reason of the last failed request.
     public string? Error { get; private set; }
 
-    /** Ever-incrementing, so each failure can be noticed even when the reason repeats. */
+    /// Ever-incrementing, so each failure can be noticed even when the reason repeats.
     public int ErrorCount { get; private set; }
 
     /// <summary>
@@ -31,7 +31,7 @@ public sealed class ConvoyBook
         .Where(c => c.Mine && (c.State is "planned" or "running") && When(c.EndsAt) > now)
         .MinBy(c => When(c.StartsAt));
 
-    /** Takes one utterance. [null] is the server going away. */
+    /// Takes one utterance. <c>null</c> is the server going away.
     public bool Handle(string? json)
     {
         // Reports a change only if something was shown, so a second disconnect in a row answers
