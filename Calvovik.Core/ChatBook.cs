@@ -12,7 +12,7 @@ public sealed record ChatMessage(
     string At,
     string Name,
     string Text,
-    ChatVtc Vtc,
+    ChatVtc? Vtc,
     string? Kind = null,
     JsonElement? Data = null);
 

@@ -3,15 +3,15 @@ namespace Calvovik.Core;
 /// <summary>A game server as advertised by the game lobby directory.</summary>
 /// <param name="Key">Lobby directory key.</param>
 /// <param name="Name">Server name.</param>
-/// <param name="Region">Region code, or "" when unknown.</param>
+/// <param name="Region">Region code, or null when unknown.</param>
 /// <param name="Id">Lobby id — the join target.</param>
 /// <param name="Port">Game port, or null when the lobby does not disclose one.</param>
-/// <param name="Ping">Lobby-reported latency, unmodified.</param>
+/// <param name="Ping">Where to time the server from: <c>addr[:port]</c> for <see cref="GameServerChoice.PingAsync"/>, or null.</param>
 /// <param name="Players">Players currently on the server.</param>
 /// <param name="MaxPlayers">Slot capacity.</param>
 public sealed partial record GameServer(
-    string Key, string Name, string Region, string Id,
-    int? Port, string Ping, int Players, int MaxPlayers)
+    string Key, string Name, string? Region, string Id,
+    int? Port, string? Ping, int Players, int MaxPlayers)
 {
     /// <summary>
     /// At or over capacity counts as full, so a lobby reporting more players than slots still reads
@@ -47,6 +47,6 @@ public sealed record NewsItem(string Date, string Title, string Text, string? Ur
 /// <summary>The latest posts, newest first. Length is the server's limit.</summary>
 public sealed record NewsList(IReadOnlyList<NewsItem> News);
 
-/// <summary>Handle for one in-progress login.</summary>
-/// <param name="ExpiresAt">Key is a Steam login request until this moment.</param>
+/// <summary>The key that opens the live map for this account.</summary>
+/// <param name="ExpiresAt">The key works until this moment.</param>
 public sealed record MapKey(string Key, DateTimeOffset ExpiresAt);

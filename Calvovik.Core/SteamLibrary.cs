@@ -50,7 +50,7 @@ public static partial class SteamLibrary
 
 	/// Either the game folder itself or anything inside it. Snapping up to the
 	/// nearest ETS2 folder means a selection anywhere inside it resolves.
-	public static string? NormalizeGameFolder(string picked)
+	public static string? NormalizeGameFolder(string? picked)
 	{
 		// Walks up one parent at a time and stops at the root, where GetDirectoryName returns
 		// null.

@@ -4,10 +4,10 @@ using System.Collections.Generic;
 namespace Calvovik.Core;
 
 // Models the update client consumes. They mirror the fields of the hosted
-// update page (latest.json).
+// update page (manifest.json).
 
 /// <summary>
-/// A version's update page (<c>latest.json</c>): the version, the minimum
+/// A version's update page (<c>manifest.json</c>): the version, the minimum
 /// version an older install may bootstrap from, the publish date, the release
 /// notes, and the shipped files with their hashes.
 /// </summary>

@@ -21,7 +21,7 @@ public class BookTests
         Assert.False(chat.Handle(Msg(1)));          // repeated id
         Assert.False(chat.Handle(Msg(2, "team")));  // unknown channel
         Assert.True(chat.Handle(Msg(3, "vtc")));
-        Assert.Equal("CZT", Assert.Single(chat.Global).Vtc.Name);
+        Assert.Equal("CZT", Assert.Single(chat.Global).Vtc!.Name);
         Assert.Single(chat.VtcMessages);
 
         Assert.True(chat.Handle("""{"t":"chat.removed","id":3}"""));
