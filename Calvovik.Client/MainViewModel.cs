@@ -139,13 +139,13 @@ public sealed class MainViewModel : INotifyPropertyChanged
     {
         get
         {
-            var status = AccountDetails;
-            if (status is null) return null;
+            var details = AccountDetails;
+            if (details is null) return null;
             // Checked in this order: no details, then no link, then no local Steam, then the
             // comparison.
-            if (status.Steam is null) return "notLinked";
+            if (details.Steam is null) return "notLinked";
             if (LocalSteamId is null) return "notRunning";
-            return LocalSteamId == status.Steam.Id ? "ok" : "mismatch";
+            return LocalSteamId == details.Steam.Id ? "ok" : "mismatch";
         }
     }
 
@@ -282,7 +282,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public bool HasGameServers => servers.Count > 0;
 
     /// <summary>The game servers as cards: a ping of -1 is still being measured.</summary>
-    public IEnumerable<object> GameServerCards => servers.Select(s => (object)new
+    public IEnumerable<object> GameServerCards => servers.Select(s => new
     {
         s.Key,
         s.Name,
@@ -320,7 +320,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     {
         NoteFinishedUpdate();
         // Not awaited: the update check runs alongside the login.
-        CheckUpdateAsync(manual: false);
+        _ = CheckUpdateAsync(manual: false);
         var saved = SessionStore.Load();
         if (saved is null)
         {
@@ -450,7 +450,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// told. The link is the same one the site shows, so what lands on screen is the
     /// real secure page, not a copy of it here.
     /// </summary>
-    public async Task BrowserLoginAsync(string provider, string view)
+    public async Task BrowserLoginAsync(string? provider, string? view)
     {
         LoginError = null;
         if (IsWaitingForBrowser || !TryServer(out var baseUri)) return;
@@ -497,7 +497,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// <summary>Before login: which server to talk to. It remembers the choice.</summary>
     public async Task SetServerAsync(string url)
     {
-        ServerUrl = string.IsNullOrWhiteSpace(url) ? "https://calvovik.example" : url.Trim();
+        ServerUrl = string.IsNullOrWhiteSpace(url) ? ClientSettings.DefaultServerUrl : url.Trim();
         LoginError = null;
         await LoadLoginOptionsAsync();
     }
@@ -566,7 +566,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         statusTimer.Start();
         // Checked again after login, since the server address may have changed; a different
         // address gets a new updater.
-        CheckUpdateAsync(manual: false);
+        _ = CheckUpdateAsync(manual: false);
     }
 
     public async Task LogoutAsync()
@@ -1319,9 +1319,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             if (updater is null || updaterServer != server)
             {
                 updater?.Dispose();
-                updater = new Updater(server, AppContext.BaseDirectory,
-                    "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEW2lER3oByYe38kgtAyApA1pbTM7qTUMXPY2k1rt2xjNWfwaCGfcZh8fIzoqozpeQXdpqiIAgESsjb+tz3fSMYg==",
-                    CurrentVersion);
+                updater = new Updater(server, AppContext.BaseDirectory, UpdateKey.PublicKey, CurrentVersion);
                 updaterServer = server;
             }
             // A download that is already running says what it is doing; a new check would not.
