@@ -112,8 +112,8 @@ public sealed class WebHost(Window window, WebView2 web, MainViewModel vm)
             QueuePush();
         };
 
-        // Everything that looks at the model: redraw the messages, the chat
-        // hint and the lets; on top — the model says it itself.
+        // Every change in the model pushes the page: its properties, the books'
+        // events, the feed and the server list.
         vm.PropertyChanged += (_, _) => QueuePush();
         vm.ChatChanged += () =>
         {
@@ -136,14 +136,12 @@ public sealed class WebHost(Window window, WebView2 web, MainViewModel vm)
             QueuePush();
         };
         vm.Log.CollectionChanged += (_, _) => QueuePush();
-        // The servers list is a live-updating ObservableCollection the game
-        // rewrites on every connect/disconnect. The "changed" event fires once on
-        // arrival, but later polls don't raise it (the launch status ping rewrites
-        // the collection's items directly, not through CollectionChanged) — so
-        // pushing only on the event would freeze the page on its first snapshot.
-        // Subscribe to each item's PropertyChanged as they come in, and push on
-        // every drivers-count tick, so the cards stay current as drivers come and
-        // go.
+        // The server list is an ObservableCollection whose rows are added and
+        // removed as the server's list changes, but each status refresh and ping
+        // rewrites a row's Text in place, which CollectionChanged does not report
+        // — so pushing only on that event would freeze the rows on their first
+        // text. Subscribe to each row's PropertyChanged as it comes in, so the
+        // rows stay current.
         vm.GameServers.CollectionChanged += OnServersChanged;
         // Existing servers are hooked here, and later ones through OnServersChanged. The
         // collection handler is attached first, so an item added in between is still caught.
@@ -177,7 +175,7 @@ public sealed class WebHost(Window window, WebView2 web, MainViewModel vm)
         QueuePush();
     }
 
-    /// Any change to a server's drivers count pushes the page.
+    /// Any change to a server row's text pushes the page.
     private void OnOptionChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         QueuePush();
@@ -283,22 +281,10 @@ public sealed class WebHost(Window window, WebView2 web, MainViewModel vm)
     private static string HealthName(Health h) => h.ToString().ToLowerInvariant();
 
     // One object as the page sees the window. The words are already in the
-    // active language (MainViewModel writes them so); the page keeps the loop
-    // from phase and whatever the pickers hold.
+    // active language (MainViewModel writes them so); the page keeps only
+    // what its own fields and pickers hold.
     private object Snapshot()
     {
-        string version = MainViewModel.ClientVersion;
-        bool loggedIn = vm.IsLoggedIn;
-        bool busy = vm.IsBusy;
-        string serverUrl = vm.ServerUrl;
-        string driverName = vm.DriverName;
-        string loginError = vm.LoginErrorText;
-        bool needsCode = vm.NeedsCode;
-        string website = "https://calvovik.eu"; // the base the mockup builds profile/register/reset from
-        bool hasWebsite = vm.HasWebsite;
-        bool hasDiscord = vm.HasDiscord;
-        bool waiting = vm.IsWaitingForBrowser;
-        string accountName = vm.AccountName;
         var a = vm.AccountDetails;
         object? account = a is null ? null : new
         {
@@ -307,14 +293,6 @@ public sealed class WebHost(Window window, WebView2 web, MainViewModel vm)
             discord = a.Discord?.Name ?? a.Discord?.Id,
             createdAt = a.CreatedAt,
         };
-        string steamStatus = vm.SteamStatus;
-        // This is an exact, case-sensitive match. Any other SteamCheck value, including null,
-        // means Steam is not required.
-        bool requireSteam = vm.SteamCheck == "require";
-        // Server info can be null. Fields guard against that instead of
-        // inventing a value the game did not give.
-        string serverName = vm.ServerName;
-        int? drivers = vm.DriversConnected;
         var health = new
         {
             server = new { text = vm.ServerText, tone = HealthName(vm.ServerHealth) },
@@ -325,10 +303,28 @@ public sealed class WebHost(Window window, WebView2 web, MainViewModel vm)
         };
         return new
         {
-            version, loggedIn, busy, serverUrl, driverName,
-            loginError, needsCode, website, hasWebsite, hasDiscord, waiting,
-            accountName, account, steamStatus, requireSteam,
-            serverName, drivers, health,
+            version = MainViewModel.ClientVersion,
+            loggedIn = vm.IsLoggedIn,
+            busy = vm.IsBusy,
+            serverUrl = vm.ServerUrl,
+            driverName = vm.DriverName,
+            loginError = vm.LoginErrorText,
+            needsCode = vm.NeedsCode,
+            website = "https://calvovik.eu", // the base the mockup builds profile/register/reset from
+            hasWebsite = vm.HasWebsite,
+            hasDiscord = vm.HasDiscord,
+            waiting = vm.IsWaitingForBrowser,
+            accountName = vm.AccountName,
+            account,
+            steamStatus = vm.SteamStatus,
+            // This is an exact, case-sensitive match. Any other SteamCheck value, including null,
+            // means Steam is not required.
+            requireSteam = vm.SteamCheck == "require",
+            // Server info can be null. Fields guard against that instead of
+            // inventing a value the game did not give.
+            serverName = vm.ServerName,
+            drivers = vm.DriversConnected,
+            health,
             plugin = new { text = vm.PluginButtonText, canInstall = vm.CanInstallPlugin },
             gameFolder = vm.GameFolderText,
             canReconnect = vm.CanReconnect,
@@ -425,15 +421,15 @@ public sealed class WebHost(Window window, WebView2 web, MainViewModel vm)
             case "contractLeave":
                 // A missing or non-string id sends nothing and posts no notice. The "NotSent"
                 // reply goes out only when the send itself returns false.
-                if (Str(msg, "id") is { } cid && !await vm.SendContractAsync(cid, name == "contractJoin")
-                    && web.CoreWebView2 is { } ccore)
-                    ccore.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "contractNotSent" }, Json));
+                if (Str(msg, "id") is { } contractId && !await vm.SendContractAsync(contractId, name == "contractJoin")
+                    && web.CoreWebView2 is { } contractCore)
+                    contractCore.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "contractNotSent" }, Json));
                 break;
             case "convoyJoin":
             case "convoyLeave":
-                if (Str(msg, "id") is { } conId && !await vm.SendConvoyAsync(conId, name == "convoyJoin")
-                    && web.CoreWebView2 is { } core)
-                    core.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "convoyNotSent" }, Json));
+                if (Str(msg, "id") is { } convoyId && !await vm.SendConvoyAsync(convoyId, name == "convoyJoin")
+                    && web.CoreWebView2 is { } convoyCore)
+                    convoyCore.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "convoyNotSent" }, Json));
                 break;
             case "chatSend":
                 if (Str(msg, "channel") is { } channel && Str(msg, "text") is { } text
